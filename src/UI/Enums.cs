@@ -32,6 +32,8 @@ namespace ReConfig.UI
         CheckMark, SliderGrab, SliderGrabActive, Button, ButtonHovered, ButtonActive,
         Header, HeaderHovered, HeaderActive, Separator, SeparatorHovered, SeparatorActive,
         Tab, TabHovered, TabSelected, TabSelectedOverline, TabDimmed, TabDimmedSelected,
+        TabActive, MenuBarBg, ResizeGrip, ResizeGripHovered, ResizeGripActive, TabHoveredOverline,
+        TabDimmedOverline, NavCursor, Spark,
         /// <summary>
         /// Count must stay last. Its value is the number of colours.
         /// </summary>

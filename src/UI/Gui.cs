@@ -2172,7 +2172,7 @@ namespace ReConfig.UI
             return valueTextChanged;
         }
 
-        public bool SliderWithButtons(string label, ref double v, double min, double max, double step, int decimals, bool isInt, string format = null)
+        public bool SliderWithButtons(string label, ref double v, double min, double max, double step, int decimals, bool isInt = false, string format = null)
         {
             string display = LabelText(label);
             float frameH = FrameHeight();
@@ -2283,7 +2283,7 @@ namespace ReConfig.UI
 
         public void EndCombo() { EndPopup(); }
 
-        public bool Selectable(string label, bool selected, bool closePopup = true, float width = 0, bool spanAllWidth = true)
+        public bool Selectable(string label, bool selected = false, bool closePopup = true, float width = 0, bool spanAllWidth = true)
         {
             uint id = GetId(label);
             string text = LabelText(label);

@@ -26,12 +26,12 @@ public sealed class Style
     // Tooltip timing.
     public float HoverDelayShort = 0.15f, HoverStationaryDelay = 0.15f;
 
-    public readonly uint[] Colors; // ABGR, indexed by GuiCol
+    public readonly uint[] Colors; // ABGR, indexed by StyleCol
 
     public Style()
     {
-        // 36 slots, one per entry SetColors writes. A GuiCol index of 36 or more would throw.
-        Colors = new uint[36];
+        // One slot per StyleCol.
+        Colors = new uint[(int)StyleCol.Count];
         SetColors(DefaultAccent);
     }
 
@@ -56,45 +56,52 @@ public sealed class Style
         uint Gray(int v, float a) => Col.Rgba(v, v, v, (int)(a * 255f + 0.5f));
 
         var c = Colors;
-        c[(int)GuiCol.Text] = Gray(220, 1f);
-        c[(int)GuiCol.TextDisabled] = Gray(220, 0.58f);
-        c[(int)GuiCol.WindowBg] = Gray(30, 1f);
-        c[(int)GuiCol.ChildBg] = Gray(40, 0f);
-        c[(int)GuiCol.Border] = Gray(220, 0.30f);
-        c[(int)GuiCol.FrameBg] = Gray(40, 1f);
-        c[(int)GuiCol.FrameBgHovered] = A(0.47f);
-        c[(int)GuiCol.FrameBgActive] = A(0.59f);
-        c[(int)GuiCol.TitleBg] = A(0.45f);
-        c[(int)GuiCol.TitleBgActive] = A(0.35f);
-        c[(int)GuiCol.TitleBgCollapsed] = A(0.58f);
-        c[(int)GuiCol.MenuBarBg] = Gray(40, 1f);
-        c[(int)GuiCol.Tab] = A(0.31f);
-        c[(int)GuiCol.TabHovered] = A(0.78f);
-        c[(int)GuiCol.TabActive] = A(1.00f);
-        c[(int)GuiCol.ScrollbarBg] = Gray(30, 0.92f);
-        c[(int)GuiCol.ScrollbarGrab] = A(0.8f);
-        c[(int)GuiCol.ScrollbarGrabHovered] = A(0.784f);
-        c[(int)GuiCol.ScrollbarGrabActive] = A(1.00f);
-        c[(int)GuiCol.Button] = A(0.44f);
-        c[(int)GuiCol.ButtonHovered] = A(0.86f);
-        c[(int)GuiCol.ButtonActive] = A(1.00f);
-        c[(int)GuiCol.Header] = A(0.76f);
-        c[(int)GuiCol.HeaderHovered] = A(0.86f);
-        c[(int)GuiCol.HeaderActive] = A(1.00f);
-        c[(int)GuiCol.Separator] = Gray(220, 0.32f);
-        c[(int)GuiCol.SeparatorHovered] = Gray(220, 0.78f);
-        c[(int)GuiCol.SeparatorActive] = Gray(220, 1f);
+        c[(int)StyleCol.Text] = Gray(220, 1f);
+        c[(int)StyleCol.TextDisabled] = Gray(220, 0.58f);
+        c[(int)StyleCol.WindowBg] = Gray(30, 1f);
+        c[(int)StyleCol.ChildBg] = Gray(40, 0f);
+        c[(int)StyleCol.Border] = Gray(220, 0.30f);
+        c[(int)StyleCol.FrameBg] = Gray(40, 1f);
+        c[(int)StyleCol.FrameBgHovered] = A(0.47f);
+        c[(int)StyleCol.FrameBgActive] = A(0.59f);
+        c[(int)StyleCol.TitleBg] = A(0.45f);
+        c[(int)StyleCol.TitleBgActive] = A(0.35f);
+        c[(int)StyleCol.TitleBgCollapsed] = A(0.58f);
+        c[(int)StyleCol.MenuBarBg] = Gray(40, 1f);
+        c[(int)StyleCol.Tab] = A(0.31f);
+        c[(int)StyleCol.TabHovered] = A(0.78f);
+        c[(int)StyleCol.TabActive] = A(1.00f);
+        c[(int)StyleCol.ScrollbarBg] = Gray(30, 0.92f);
+        c[(int)StyleCol.ScrollbarGrab] = A(0.8f);
+        c[(int)StyleCol.ScrollbarGrabHovered] = A(0.784f);
+        c[(int)StyleCol.ScrollbarGrabActive] = A(1.00f);
+        c[(int)StyleCol.Button] = A(0.44f);
+        c[(int)StyleCol.ButtonHovered] = A(0.86f);
+        c[(int)StyleCol.ButtonActive] = A(1.00f);
+        c[(int)StyleCol.Header] = A(0.76f);
+        c[(int)StyleCol.HeaderHovered] = A(0.86f);
+        c[(int)StyleCol.HeaderActive] = A(1.00f);
+        c[(int)StyleCol.Separator] = Gray(220, 0.32f);
+        c[(int)StyleCol.SeparatorHovered] = Gray(220, 0.78f);
+        c[(int)StyleCol.SeparatorActive] = Gray(220, 1f);
         // These copy entries set above, so they must stay after the Button assignments.
-        c[(int)GuiCol.ResizeGrip] = c[(int)GuiCol.Button];
-        c[(int)GuiCol.ResizeGripHovered] = c[(int)GuiCol.ButtonActive];
-        c[(int)GuiCol.ResizeGripActive] = c[(int)GuiCol.ButtonActive];
-        c[(int)GuiCol.SliderGrab] = c[(int)GuiCol.ButtonHovered];
+        c[(int)StyleCol.ResizeGrip] = c[(int)StyleCol.Button];
+        c[(int)StyleCol.ResizeGripHovered] = c[(int)StyleCol.ButtonActive];
+        c[(int)StyleCol.ResizeGripActive] = c[(int)StyleCol.ButtonActive];
+        c[(int)StyleCol.SliderGrab] = c[(int)StyleCol.ButtonHovered];
+        c[(int)StyleCol.SliderGrabActive] = c[(int)StyleCol.ButtonActive];
+        c[(int)StyleCol.CheckMark] = c[(int)StyleCol.ButtonActive];
+        c[(int)StyleCol.PlotHistogram] = c[(int)StyleCol.SliderGrab];
+        c[(int)StyleCol.PopupBg] = c[(int)StyleCol.WindowBg];
+        c[(int)StyleCol.TabSelected] = c[(int)StyleCol.TabActive];
+        c[(int)StyleCol.TextSelectedBg] = c[(int)StyleCol.TitleBgActive];
         // Needs ResizeGrip and TitleBg already set. Both share the accent RGB, so only alpha
         // moves: 112 towards 115 at 0.8 gives 114.
-        c[(int)GuiCol.TabHoveredOverline] = Col.Lerp(c[(int)GuiCol.ResizeGrip], c[(int)GuiCol.TitleBg], 0.8f);
-        c[(int)GuiCol.TabDimmedOverline] = Col.Lerp(c[(int)GuiCol.ResizeGripHovered], c[(int)GuiCol.TitleBg], 0.4f);
-        c[(int)GuiCol.NavCursor] = Gray(220, 0.63f);
-        c[(int)GuiCol.Spark] = A(0.43f);
+        c[(int)StyleCol.TabHoveredOverline] = Col.Lerp(c[(int)StyleCol.ResizeGrip], c[(int)StyleCol.TitleBg], 0.8f);
+        c[(int)StyleCol.TabDimmedOverline] = Col.Lerp(c[(int)StyleCol.ResizeGripHovered], c[(int)StyleCol.TitleBg], 0.4f);
+        c[(int)StyleCol.TabSelectedOverline] = c[(int)StyleCol.TabHoveredOverline];
+        c[(int)StyleCol.NavCursor] = Gray(220, 0.63f);
+        c[(int)StyleCol.Spark] = A(0.43f);
     }
 
     public static readonly uint ReShadeBlue = Col.Rgba(0x64, 0x96, 0xF0, 255);

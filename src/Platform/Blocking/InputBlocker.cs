@@ -168,7 +168,7 @@ namespace ReConfig.Platform.Blocking
                 return;
             }
 
-            if (Mode == OverlayInputBlocking.PerStack)
+            if (Mode == OverlayInputBlocking.Auto)
             {
                 // When this layer is available, the generic stacks aren't added.
                 SuperBattleGolfLayer superBattleGolf = TryCreate(SuperBattleGolfLayer.TryCreate);
