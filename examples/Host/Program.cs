@@ -34,10 +34,14 @@ BaseUnityPlugin[] loaded = assemblies.SelectMany(a => a.GetTypes())
     .Select(t => (BaseUnityPlugin)Activator.CreateInstance(t))
     .ToArray();
 
+// each command goes into the log too, so the log shows what the plug-in did after which input
+ManualLogSource log = BepInEx.Logging.Logger.CreateLogSource("Host");
 var loop = new GameLoop(1920, 1080);
 loop.Start(loaded);
 string line;
-while ((line = Console.ReadLine()) != null && loop.Run(line))
+while ((line = Console.ReadLine()) != null)
 {
+    log.LogInfo(line);
+    if (!loop.Run(line)) break;
 }
 loop.Quit();
