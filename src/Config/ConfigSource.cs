@@ -190,11 +190,6 @@ namespace ReConfig.Config
 
                 case ControlKind.Key:
                 {
-                    if (HasLineBreak(t))
-                    {
-                        why = "a key can't contain a line break";
-                        return null;
-                    }
                     Func<string, string> validate = ValidateKeyboardShortcut;
                     string problem = validate != null ? validate(t) : null;
                     if (problem != null)
@@ -230,16 +225,7 @@ namespace ReConfig.Config
                 }
 
                 default:
-                {
-                    // Only strings are escaped on the way to the file; any other text is written
-                    // as it is, and a line break there would break the file.
-                    if (s.TypeName != "String" && HasLineBreak(v))
-                    {
-                        why = "this value can't contain a line break";
-                        return null;
-                    }
                     return v;
-                }
             }
         }
 
@@ -397,17 +383,12 @@ namespace ReConfig.Config
             return true;
         }
 
-        private static bool HasLineBreak(string s)
-        {
-            return s.IndexOf('\n') >= 0 || s.IndexOf('\r') >= 0;
-        }
-
         // ---- vectors ---------------------------------------------------------------------
 
         /// <summary>
-        /// Reads a Vector2/3/4 or Quaternion value: the file's form {"x":1.0,"y":2.0,"z":3.0}
-        /// (with "w" for four), or simply n numbers separated by commas or spaces. Each of the
-        /// first n of x, y, z, w must be there; other known names are ignored.
+        /// Reads a Vector2/3/4 or Quaternion value in the file's form {"x":1.0,"y":2.0,"z":3.0}
+        /// (with "w" for four). Each of the first n of x, y, z, w must be there; other known names
+        /// are ignored.
         /// </summary>
         public static bool TryParseVector(string text, int n, out double[] parts)
         {
@@ -416,50 +397,34 @@ namespace ReConfig.Config
                 return false;
             string t = text.Trim();
 
-            if (t.StartsWith("{", StringComparison.Ordinal))
-            {
-                if (!t.EndsWith("}", StringComparison.Ordinal))
-                    return false;
-                var found = new double[4];
-                var seen = new bool[4];
-                string body = t.Substring(1, t.Length - 2).Trim();
-                if (body.Length > 0)
-                {
-                    foreach (string pair in body.Split(','))
-                    {
-                        int colon = pair.IndexOf(':');
-                        if (colon < 0)
-                            return false;
-                        string name = pair.Substring(0, colon).Trim().Trim('"').Trim();
-                        int i = Array.IndexOf(VectorNames, name.ToLowerInvariant());
-                        double v;
-                        if (i < 0 || seen[i] || !TryComponent(pair.Substring(colon + 1), out v))
-                            return false;
-                        found[i] = v;
-                        seen[i] = true;
-                    }
-                }
-                for (int i = 0; i < n; i++)
-                {
-                    if (!seen[i])
-                        return false;
-                }
-                parts = new double[n];
-                Array.Copy(found, parts, n);
-                return true;
-            }
-
-            string[] bits = t.Trim('(', ')', '[', ']').Split(new char[] { ',', ' ', ';', '\t' },
-                StringSplitOptions.RemoveEmptyEntries);
-            if (bits.Length != n)
+            if (!t.StartsWith("{", StringComparison.Ordinal) || !t.EndsWith("}", StringComparison.Ordinal))
                 return false;
-            var list = new double[n];
+            var found = new double[4];
+            var seen = new bool[4];
+            string body = t.Substring(1, t.Length - 2).Trim();
+            if (body.Length > 0)
+            {
+                foreach (string pair in body.Split(','))
+                {
+                    int colon = pair.IndexOf(':');
+                    if (colon < 0)
+                        return false;
+                    string name = pair.Substring(0, colon).Trim().Trim('"').Trim();
+                    int i = Array.IndexOf(VectorNames, name.ToLowerInvariant());
+                    double v;
+                    if (i < 0 || seen[i] || !TryComponent(pair.Substring(colon + 1), out v))
+                        return false;
+                    found[i] = v;
+                    seen[i] = true;
+                }
+            }
             for (int i = 0; i < n; i++)
             {
-                if (!TryComponent(bits[i], out list[i]))
+                if (!seen[i])
                     return false;
             }
-            parts = list;
+            parts = new double[n];
+            Array.Copy(found, parts, n);
             return true;
         }
 

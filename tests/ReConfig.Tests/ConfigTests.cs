@@ -237,7 +237,6 @@ namespace ReConfig.Tests
             Setting vec = Make(ControlKind.Vector, "Vector3");
             vec.VectorComponents = 3;
             Assert.Equal("{\"x\":1.0,\"y\":2.5,\"z\":-3.0}", Ok(vec, "{\"x\":1,\"y\":2.5,\"z\":-3}"));
-            Assert.Equal("{\"x\":1.0,\"y\":2.0,\"z\":3.0}", Ok(vec, "1, 2, 3"));
             Refused(vec, "{\"x\":1,\"y\":2}", "3 numbers");
             double[] parts;
             Assert.True(ConfigSource.TryParseVector("{\"x\":1.0,\"y\":2.0,\"z\":3.0,\"w\":4.0}", 4, out parts));
