@@ -43,6 +43,8 @@ namespace UnityEngine
             {
                 Input.Deliver(input);
                 input.modifiers = Modifiers();
+                // the pointer stays where a mouse event leaves it, for the frame's Repaint too
+                if (input.type <= EventType.MouseDrag) _mouse = input.mousePosition;
             }
             Broadcast("Update");
             Broadcast("LateUpdate");
