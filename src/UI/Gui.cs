@@ -923,7 +923,7 @@ namespace ReConfig.UI
             Window w = _current;
             // Content-relative top of the previous item. Ratio 0 puts it at the top of the view,
             // and 0.5 half the padded inner height lower.
-            float target = w.CursorPosPrevLine.Y - Style.ItemSpacing.Y * 0.5f + w.ScrollY - w.CursorStartPos.Y;
+            float target = w.CursorPosPrevLine.Y - Style.ItemSpacing.Y * 0.5f - w.CursorStartPos.Y;
             float size = w.InnerRect.Height - w.Padding.Y * 2;
             // The upper bound is clamped at next frame's layout.
             w.ScrollTargetY = Math.Max(0, target - size * ratio);

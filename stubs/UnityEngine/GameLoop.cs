@@ -121,9 +121,11 @@ namespace UnityEngine
                 Frame(new Event { type = EventType.KeyUp, keyCode = key, mousePosition = _mouse });
                 return;
             }
-            // A printable key types its character, upper case while Shift is held.
+            // A printable key types its character, upper case while Shift is held, and none while
+            // Control or Command is held, as in Unity.
             int k = (int)key;
-            char c = k >= 32 && k <= 126 ? (char)k : '\0';
+            bool command = (Modifiers() & (EventModifiers.Control | EventModifiers.Command)) != 0;
+            char c = k >= 32 && k <= 126 && !command ? (char)k : '\0';
             if (Input.IsHeld(KeyCode.LeftShift) || Input.IsHeld(KeyCode.RightShift)) c = char.ToUpperInvariant(c);
             Event e = NewEvent(EventType.KeyDown, c);
             e.keyCode = key;

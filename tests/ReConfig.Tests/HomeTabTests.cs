@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using ReConfig.Config;
@@ -73,7 +74,9 @@ namespace ReConfig.Tests
         [Fact]
         public void CollapseOrExpandAll_APickedModOpens_ChangedOnly_AndDescriptions_ChangeWhatHomeShows()
         {
-            using var game = Start();
+            // settings enough that, with descriptions, the list scrolls
+            using var game = Start(someMod: Game.SomeMod + string.Concat(Enumerable.Range(1, 12).Select(i =>
+                "\n## Spare\n# Setting type: Int32\n# Default value: 0\nSpare" + i + " = 0\n")));
             game.Run("click 578 36");
             string screen = Screen(game);
             Assert.Contains("Some Mod not loaded", screen);
@@ -99,6 +102,11 @@ namespace ReConfig.Tests
             Assert.Contains("Count", screen);
             Assert.Contains("Turns the thing on", screen);
             Assert.Contains("Which parts are fitted", screen);
+            // a picked mod is scrolled to the top of the list: the last, then the first
+            game.Run("click 100 102");
+            Assert.DoesNotContain("BepInEx reads these", Screen(game));
+            game.Run("click 100 68");
+            Assert.Contains("BepInEx reads these", Screen(game));
             game.Quit();
             Assert.Contains("ShowDescriptions = true", File.ReadAllText(game.ConfigPath("com.reconfig.cfg")));
         }
