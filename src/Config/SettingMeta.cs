@@ -82,7 +82,8 @@ namespace ReConfig.Config
                 case "UInt16": return 65535;
                 case "Int32": return 2147483647.0;
                 case "UInt32": return 4294967295.0;
-                default: return 9223372036854775807.0; // Int64/UInt64 needs double for display, exactness isn't needed here
+                case "UInt64": return 18446744073709551615.0;
+                default: return 9223372036854775807.0; // Int64 needs double for display, exactness isn't needed here
             }
         }
     }

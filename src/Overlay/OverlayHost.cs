@@ -1521,9 +1521,10 @@ namespace ReConfig.Overlay
                         {
                             _focused = source;
                             _focusPending = true;
-                            // The filter is cleared so the chosen mod is sure to be listed. The
-                            // overlay's own file goes to the Settings page instead.
+                            // The filter and 'Changed only' are cleared so the chosen mod is sure
+                            // to be listed. The overlay's own file goes to the Settings page instead.
                             _filter = "";
+                            _changedOnly = false;
                             SelectTab(0);
                         }
                     }

@@ -89,7 +89,6 @@ namespace ReConfig.Platform
             Sections.Clear();
             _entries.Clear();
             _orphans.Clear();
-            Error = null;
 
             bool fileLevel = HasFileLevelListeners();
             var list = Entries();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -74,6 +75,30 @@ namespace ReConfig.Tests
             Assert.True(blocker.Blocking);
             game.Loop.Frame();
             Assert.False(blocker.Blocking);
+        }
+
+        [Fact]
+        public void ALayerThatFailsWhileOpen_IsStillReleasedAfterClosing()
+        {
+            using var game = new Game().Start();
+            var blocker = game.Field<InputBlocker>("_blocker");
+            game.Run("key End");
+            var layer = new FailsWhileOpen();
+            ((List<IBlockLayer>)typeof(InputBlocker).GetField("_layers", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(blocker)).Add(layer);
+            // engaged by the next frame's Maintain, failed at the one after
+            game.Run("frames 2", "key End", "frames 1");
+            Assert.False(blocker.Works);
+            Assert.True(layer.Released);
+        }
+
+        private sealed class FailsWhileOpen : IBlockLayer
+        {
+            public bool Released;
+            public string Name => "a layer that fails while open";
+            public bool Engage() => true;
+            public void Maintain() => throw new InvalidOperationException("the device went away");
+            public void Release() => Released = true;
         }
 
         [Fact]

@@ -116,6 +116,13 @@ namespace ReConfig.Tests
             Assert.Equal(3f, speed.Value);
             Assert.Equal("3", Find(live, "General", "Speed").Value);
             Assert.Equal("43", Find(live, "Old", "Gone").Value);
+
+            // A reload of a file that can't be read shows why, until one succeeds.
+            using (File.Open(_path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                live.Reload();
+            Assert.StartsWith("The file couldn't be read: ", live.Error);
+            live.Reload();
+            Assert.Null(live.Error);
         }
 
         [Fact]

@@ -132,10 +132,10 @@ namespace ReConfig.Platform.Blocking
             // The cursor goes back first, then the other layers.
             if (_cursor != null && _engaged.Contains(_cursor))
                 Run(_cursor, _cursor.Release);
-            // Iterates over a copy because Run removes a layer from _engaged when it throws.
-            foreach (IBlockLayer layer in _engaged.ToArray())
+            // A layer that failed after it engaged is still released.
+            foreach (IBlockLayer layer in _engaged)
             {
-                if (layer == _cursor || _failed.Contains(layer))
+                if (layer == _cursor)
                     continue;
                 Run(layer, layer.Release);
             }
@@ -217,10 +217,9 @@ namespace ReConfig.Platform.Blocking
                 if (ex is System.Reflection.TargetInvocationException
                     && ex.InnerException != null)
                     ex = ex.InnerException;
-                // One failure removes the layer until the mode changes, and a failed layer is
-                // skipped by Release.
+                // One failure removes the layer until the mode changes. A failed layer that was
+                // engaged stays in _engaged, so Release still undoes it.
                 _failed.Add(layer);
-                _engaged.Remove(layer);
                 _log.LogWarning("Stopped using " + layer.Name + " to block game input ("
                     + ex.GetType().Name + ": " + ex.Message
                     + "). The overlay still works; the game may react to some input while it's open.");

@@ -90,7 +90,7 @@ public sealed class Font {
             if (!this._atlas.Allocate(w, h, out ox, out oy)) {
                 // Atlas full: start a new generation so other fonts also repack.
                 this._atlas.Clear();
-                this._glyphs.Clear();
+                this._glyphs.Clear(); _hasFallback = false;
                 this._generation = this._atlas.Generation;
                 if (!this._atlas.Allocate(w, h, out ox, out oy)) return false;
             }
