@@ -1382,7 +1382,8 @@ namespace ReConfig.Overlay
             }
 
             int sections = 0;
-            foreach (SettingSection cat in src.Sections)
+            // A copy, since a save that fails reloads the file and refills src.Sections.
+            foreach (SettingSection cat in new List<SettingSection>(src.Sections))
             {
                 // A section with no visible setting is skipped entirely, node and all.
                 bool anyShown = false;

@@ -156,7 +156,7 @@ namespace ReConfig.Tests
         public void ResetsOneSetting_ThenASection_ThenAWholeMod()
         {
             using var game = Start(Gadgets.Replace("Count = 3", "Count = 5").Replace("Name = Bob", "Name = Tom")
-                .Replace("Tint = FF0000FF", "Tint = 00FF00FF"));
+                .Replace("Tint = FF0000FF", "Tint = 00FF00FF"), Game.SomeMod.Replace("Speed = 1", "Speed = 2"));
             string path = game.ConfigPath(GadgetsFile);
 
             game.Run("click 524 582");
@@ -173,6 +173,11 @@ namespace ReConfig.Tests
             Assert.Equal(Gadgets.Replace("Parts = Wheels", "Parts = None"), File.ReadAllText(path));
             game.Run("click 228 492", "click 380 523");
             Assert.Contains("Everything was already at its default.", Screen(game));
+
+            // Some Mod's file deleted outside before the overlay looks again: the reset says so
+            File.Delete(game.ConfigPath(Game.SomeModFile));
+            game.Run("click 524 818");
+            Assert.Contains("Not saved: com.example.somemod.cfg no longer exists.", Screen(game));
         }
 
         [Fact]
