@@ -2091,11 +2091,11 @@ namespace ReConfig.UI
             RectF frame = new RectF(pos.X, pos.Y, pos.X + w, pos.Y + FrameHeight());
             RectF total = new RectF(frame.X0, frame.Y0, frame.X1 + (labelSize.X > 0 ? Style.ItemInnerSpacing.X + labelSize.X : 0), frame.Y1);
             ItemSize(total.Size, Style.FramePadding.Y);
-            if (!ItemAdd(frame, id)) return false;
-
             // XOR with a nonzero constant, so the text-edit id always differs from the slider's
-            // own id.
+            // own id. A value being typed is kept when the slider scrolls out of view.
             uint textId = id ^ 0x5A5A5A5Au;
+            if (!ItemAdd(frame, id) && ActiveId != textId) return false;
+
             bool hovered = ItemHoverable(frame, id);
             // Ctrl+click switches to typing a value, with the current value selected.
             if (hovered && MouseClicked[0] && IO.KeyCtrl)

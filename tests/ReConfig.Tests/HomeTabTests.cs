@@ -75,8 +75,7 @@ namespace ReConfig.Tests
         public void CollapseOrExpandAll_APickedModOpens_ChangedOnly_AndDescriptions_ChangeWhatHomeShows()
         {
             // settings enough that, with descriptions, the list scrolls
-            using var game = Start(someMod: Game.SomeMod + string.Concat(Enumerable.Range(1, 12).Select(i =>
-                "\n## Spare\n# Setting type: Int32\n# Default value: 0\nSpare" + i + " = 0\n")));
+            using var game = Start(someMod: Game.SomeMod + Spare(12));
             game.Run("click 578 36");
             string screen = Screen(game);
             Assert.Contains("Some Mod not loaded", screen);
@@ -126,7 +125,8 @@ namespace ReConfig.Tests
         [Fact]
         public void EveryControlWritesItsEditIntoTheFile_LeavingTheRestAsItWas()
         {
-            using var game = Start();
+            string someMod = Game.SomeMod + Spare(40);
+            using var game = Start(someMod: someMod);
             game.Run(
                 "click 200 559", "click 52 655", "click 600 1000",              // flags: Hooks ticked
                 "click 200 582", "type 7", "key Return", "click 452 582",      // number: 7, then '+'
@@ -135,7 +135,8 @@ namespace ReConfig.Tests
                 "click 200 668", "type 0000ff", "key Return",                  // colour: hex box
                 "click 452 668", "drag 460 718 640 718", "click 600 1000",     // picker: G dragged up
                 "click 240 691", "type 5", "key Return",                       // vector: y
-                "down LeftControl", "click 200 818", "up LeftControl", "type 2.5", "key Return", // slider
+                "down LeftControl", "click 200 818", "up LeftControl", "type 2.5",              // slider:
+                "wheel -40", "key Return", "wheel 40",                                         // typed, scrolled away
                 "click 200 841", "click 50 899");                              // combo: Hard
             Assert.Contains("Saved com.example.somemod.cfg.", Screen(game));
             game.Quit();
@@ -145,7 +146,7 @@ namespace ReConfig.Tests
                     .Replace("Tint = FF0000FF", "Tint = 00FFFFFF")
                     .Replace("Offset = {\"x\":1.0,\"y\":2.0", "Offset = {\"x\":1.0,\"y\":5.0"),
                 File.ReadAllText(game.ConfigPath(GadgetsFile)));
-            Assert.Equal(Game.SomeMod.Replace("Speed = 1", "Speed = 2.5").Replace("Mode = Normal", "Mode = Hard"),
+            Assert.Equal(someMod.Replace("Speed = 1", "Speed = 2.5").Replace("Mode = Normal", "Mode = Hard"),
                 File.ReadAllText(game.ConfigPath(Game.SomeModFile)));
             // one backup, of the file as it was before the first edit
             string backups = Path.Combine(BepInEx.Paths.CachePath, "ReConfig", "backups");
@@ -210,6 +211,13 @@ namespace ReConfig.Tests
             string screen = Screen(game);
             Assert.Contains("New Mod (not loaded)", screen);
             Assert.Contains("Reloaded 5 config files from disk.", screen);
+        }
+
+        /// <summary>Settings enough that the list scrolls.</summary>
+        private static string Spare(int count)
+        {
+            return string.Concat(Enumerable.Range(1, count).Select(i =>
+                "\n## Spare\n# Setting type: Int32\n# Default value: 0\nSpare" + i + " = 0\n"));
         }
 
         /// <summary>A setting's value as the sources give it, found by its key.</summary>
