@@ -1005,8 +1005,7 @@ namespace ReConfig.Overlay
 
             g.Spacing();
 
-            float half = button;
-            if (g.Button("\uF021 Reload", new Vec2(-(2f + half), 0)))
+            if (g.Button("\uF021 Reload", new Vec2(-(2f + button), 0)))
             {
                 // The folder is rescanned first so new files are found, then every file is read
                 // again. The count in the message includes the overlay's own file.
@@ -1859,7 +1858,6 @@ namespace ReConfig.Overlay
             }
             else
             {
-                g.GetContentRegionAvail();
                 // Only the rows around the scroll position are drawn, starting one line early.
                 // Example: 17 px lines scrolled to 340 give row 19 as the first row.
                 int first = (int)Math.Max(0, Math.Floor(g.GetScrollY() / lineHeight) - 1);

@@ -326,10 +326,9 @@ namespace ReConfig.Platform
                 else if (_entries.TryGetValue(s, out var e))
                 {
                     // Set through BoxedValue so the entry's own change handling runs.
-                    object value2 = e.SettingType == typeof(string)
+                    e.BoxedValue = e.SettingType == typeof(string)
                         ? text
                         : TomlTypeConverter.ConvertToValue(text, e.SettingType);
-                    e.BoxedValue = value2;
                     // With SaveOnConfigSet on and no pause, setting BoxedValue has already saved
                     // the file.
                     if (_savePaused || !_file.SaveOnConfigSet) _needsSave = true;

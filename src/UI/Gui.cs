@@ -1156,7 +1156,7 @@ namespace ReConfig.UI
             // and the buffer was started for its id.
             if (ActiveId == id && _edit.Id == id)
             {
-                Func<char, bool> filter = (flags & InputTextFlags.CharsNumeric) != 0 ? (Func<char, bool>)NumericFilter : null;
+                Func<char, bool> filter = (flags & InputTextFlags.CharsNumeric) != 0 ? NumericFilter : null;
                 bool live = (flags & InputTextFlags.Live) != 0;
                 bool committed;
                 string result;
@@ -2199,8 +2199,7 @@ namespace ReConfig.UI
 
         private bool ArrowStepButton(string glyph, float size)
         {
-            bool pressed = Button(glyph, new Vec2(size, 0), ButtonFlags.PressedOnClick | ButtonFlags.Repeat);
-            return pressed;
+            return Button(glyph, new Vec2(size, 0), ButtonFlags.PressedOnClick | ButtonFlags.Repeat);
         }
 
         private static double RoundStep(double v, int decimals, bool isInt)

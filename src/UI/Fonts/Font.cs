@@ -66,7 +66,7 @@ public sealed class Font {
             float scale = this.Size / (tt.Ascent - tt.Descent);
             tt.GetHMetrics(gi, out int advW, out _);
             glyph.AdvanceX = advW * scale;
-            if (s.PixelSnap) glyph.AdvanceX = (float)Math.Round((float)glyph.AdvanceX);
+            if (s.PixelSnap) glyph.AdvanceX = (float)Math.Round(glyph.AdvanceX);
             // Relative to 13px so it scales with Size, e.g. 0.5 at size 26 gives 1 pixel.
             float lineOffsetY = (float)Math.Floor(s.GlyphOffsetY * this.Size / 13f);
 

@@ -39,12 +39,12 @@ internal sealed class Rasterizer
         int sy = y0 < 0 ? 0 : (int)y0;    // first row crossed
         // A start above the cell is clipped by moving x to where the edge crosses y = 0.
         if (y0 < 0f) stx -= y0 * ix;
-        int ey = (int)Math.Min(_h, (int)Math.Ceiling(y1));
+        int ey = Math.Min(_h, (int)Math.Ceiling(y1));
 
         for (int y = sy; y < ey; y++)
         {
             int rowOff = y * _stride;
-            float ddx = Math.Min(y + 1f, y1) - Math.Max((float)y, y0);
+            float ddx = Math.Min(y + 1f, y1) - Math.Max(y, y0);
             float nstx = stx + ix * ddx;
             float w = ddx * dir;
 
