@@ -544,21 +544,21 @@ namespace ReConfig.Overlay
             // the menu button: a bar over a downward arrow
             float arrow = s.FramePadding.X;
             RectF arrowBox = new RectF(strip.X0 + arrow, strip.Y0 + s.FramePadding.Y, strip.X0 + arrow + g.FontSize, strip.Y0 + s.FramePadding.Y + g.FontSize);
-            uint aid = g.GetId("#COLLAPSE");
+            uint menuId = g.GetId("#COLLAPSE");
             g.SetCursorScreenPos(arrowBox.Min);
             g.ItemSize(arrowBox.Size);
-            g.ItemAdd(arrowBox, aid);
-            bool aclicked, apressed;
-            if (g.ButtonBehavior(arrowBox, aid, out aclicked, out apressed))
+            g.ItemAdd(arrowBox, menuId);
+            bool menuHovered, menuHeld;
+            if (g.ButtonBehavior(arrowBox, menuId, out menuHovered, out menuHeld))
             {
                 // Opened the same frame the button reports it.
                 g.OpenPopup("##windowmenu");
             }
             // The highlight uses the two flags ButtonBehavior reports, with the pressed colour
             // only when both are set.
-            if (aclicked || apressed)
+            if (menuHovered || menuHeld)
             {
-                dl.AddRectFilled(arrowBox, g.GetColor(apressed && aclicked ? StyleCol.ButtonActive : StyleCol.ButtonHovered));
+                dl.AddRectFilled(arrowBox, g.GetColor(menuHeld && menuHovered ? StyleCol.ButtonActive : StyleCol.ButtonHovered));
             }
             float dot = g.FontSize;
             uint arrowCol = g.GetColor(StyleCol.Text);
@@ -588,11 +588,11 @@ namespace ReConfig.Overlay
                 g.ItemSize(box.Size);
                 g.ItemAdd(box, id);
 
-                bool clicked, pressed;
+                bool hovered, held;
                 // PressedOnClick selects the tab on mouse-down. Making the tab the active item
                 // keeps it held, so UpdateTitleDrag sees ActiveId equal to _titleDragId and a tab
                 // can drag the panel like the empty bar can.
-                if (g.ButtonBehavior(box, id, out clicked, out pressed, Gui.ButtonFlags.PressedOnClick))
+                if (g.ButtonBehavior(box, id, out hovered, out held, Gui.ButtonFlags.PressedOnClick))
                 {
                     SelectTab(i);
                     // a click on a tab also starts a drag of the panel from it
@@ -601,7 +601,7 @@ namespace ReConfig.Overlay
                 }
 
                 bool selected = _tab == i;
-                uint col = g.GetColor((pressed || clicked) ? StyleCol.TabActive : (selected ? StyleCol.TabSelected : StyleCol.Tab));
+                uint col = g.GetColor((held || hovered) ? StyleCol.TabActive : (selected ? StyleCol.TabSelected : StyleCol.Tab));
 
                 TabBackground(dl, box, col);
                 if (selected && s.TabBarOverlineSize > 0f)
@@ -1386,9 +1386,9 @@ namespace ReConfig.Overlay
             {
                 // A section with no visible setting is skipped entirely, node and all.
                 bool anyShown = false;
-                foreach (Setting s2 in cat.Settings)
+                foreach (Setting setting in cat.Settings)
                 {
-                    if (SettingVisible(src, s2))
+                    if (SettingVisible(src, setting))
                     {
                         anyShown = true;
                         break;

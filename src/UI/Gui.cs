@@ -332,13 +332,13 @@ namespace ReConfig.UI
         //-------------------------------------------------------------------------
         private DrawList RentList()
         {
-            DrawList L;
-            if (_freeLists.Count > 0) { L = _freeLists[_freeLists.Count - 1]; _freeLists.RemoveAt(_freeLists.Count - 1); }
-            else L = new DrawList();
+            DrawList list;
+            if (_freeLists.Count > 0) { list = _freeLists[_freeLists.Count - 1]; _freeLists.RemoveAt(_freeLists.Count - 1); }
+            else list = new DrawList();
             // Each rented list starts clipped to the whole display.
-            L.Reset(Atlas, new RectF(0, 0, IO.DisplaySize.X, IO.DisplaySize.Y));
-            _usedLists.Add(L);
-            return L;
+            list.Reset(Atlas, new RectF(0, 0, IO.DisplaySize.X, IO.DisplaySize.Y));
+            _usedLists.Add(list);
+            return list;
         }
 
         //-------------------------------------------------------------------------
@@ -1467,8 +1467,8 @@ namespace ReConfig.UI
                         // and M2 gives "K + M1 + M2".
                         var sb = new System.Text.StringBuilder(key);
                         foreach (string mod in IO.ModifierKeyCodes) sb.Append(" + ").Append(mod);
-                        string v2 = sb.ToString();
-                        if (v2 != value) { value = v2; changed = true; }
+                        string shortcut = sb.ToString();
+                        if (shortcut != value) { value = shortcut; changed = true; }
                     }
                     // Any key press ends capture.
                     ClearActiveId();
@@ -2383,8 +2383,7 @@ namespace ReConfig.UI
             Vec2 labelSize = CalcTextSize(text);
             float leftW = FontSize + (framed ? padding.X * 3 : padding.X * 2);
             float textOffY = Math.Max(padding.Y, w.CurrLineTextBaseOffset);
-            // Despite its name, this holds the arrow plus label width.
-            float frameH = FontSize + labelSize.X + padding.X * 2;
+            float arrowAndLabelW = FontSize + labelSize.X + padding.X * 2;
             float lineH = Math.Max(Math.Min(w.CurrLineHeight, FontSize + Style.FramePadding.Y * 2), labelSize.Y + padding.Y * 2);
             var pos = w.CursorPos;
             RectF bbRow = new RectF(pos.X, pos.Y, w.WorkRect.X1, pos.Y + lineH);
@@ -2401,11 +2400,11 @@ namespace ReConfig.UI
                 centerX = Math.Max(0, (float)Math.Floor((totalW - labelSize.X - FontSize) * 0.5f) - padding.X);
             }
             Vec2 textPos = new Vec2(pos.X + leftW + centerX, pos.Y + textOffY);
-            ItemSize(new Vec2(frameH + centerX, lineH), padding.Y);
+            ItemSize(new Vec2(arrowAndLabelW + centerX, lineH), padding.Y);
 
             RectF bbLabel = bbRow;
             if (!framed && (flags & TreeNodeFlags.SpanAvailWidth) == 0)
-                bbLabel.X1 = pos.X + centerX + frameH + (labelSize.X > 0 ? Style.ItemSpacing.X * 2 : 0);
+                bbLabel.X1 = pos.X + centerX + arrowAndLabelW + (labelSize.X > 0 ? Style.ItemSpacing.X * 2 : 0);
 
             bool open = GetBool(id, (flags & TreeNodeFlags.DefaultOpen) != 0);
             // A SetNextItemOpen value is stored and applies to this node only.

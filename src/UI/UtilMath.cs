@@ -2,7 +2,7 @@ using System;
 
 namespace ReConfig.UI;
 
-/// <summary>I/O the UI reads each frame. Filled by UIManager (from Unity Input), used by GuiLive.</summary>
+/// <summary>I/O the UI reads each frame. Filled by ImguiInput (from Unity events), used by Gui.</summary>
 public sealed class GuiIO
 {
     public float DeltaTime = 1f / 60f;
