@@ -1005,7 +1005,7 @@ namespace ReConfig.Overlay
 
             g.Spacing();
 
-            if (g.Button("\uF021 Reload", new Vec2(-(2f + button), 0)))
+            if (g.Button(Icons.Refresh + " Reload", new Vec2(-(2f + button), 0)))
             {
                 // The folder is rescanned first so new files are found, then every file is read
                 // again. The count in the message includes the overlay's own file.
@@ -1154,7 +1154,7 @@ namespace ReConfig.Overlay
                     // Numbered separately from the mod rows' IDs.
                     g.PushId("other" + i++);
                     g.PushColor(StyleCol.Text, g.Style.Colors[(int)StyleCol.TextDisabled]);
-                    if (g.Selectable("\uF016 " + file.RelativePath + "##of"))
+                    if (g.Selectable(Icons.File + " " + file.RelativePath + "##of"))
                     {
                         Open(file.Path);
                     }
@@ -1216,24 +1216,24 @@ namespace ReConfig.Overlay
             Gui g = _gui;
             float width = 18f * g.FontSize;
 
-            if (g.Button("\uF016 Open file", new Vec2(width, 0)))
+            if (g.Button(Icons.File + " Open file", new Vec2(width, 0)))
             {
                 Open(src.FilePath);
                 g.CloseCurrentPopup();
             }
-            if (g.Button("\uF114 Open folder in explorer", new Vec2(width, 0)))
+            if (g.Button(Icons.Folder + " Open folder in explorer", new Vec2(width, 0)))
             {
                 Open(System.IO.Path.GetDirectoryName(src.FilePath));
                 g.CloseCurrentPopup();
             }
-            if (g.Button("\uF021 Reload from file", new Vec2(width, 0)))
+            if (g.Button(Icons.Refresh + " Reload from file", new Vec2(width, 0)))
             {
                 src.Reload();
                 ShowMessage("Reloaded " + src.FileName + ".");
                 g.CloseCurrentPopup();
             }
             // Offered only for files that were read, and only after the user confirms.
-            if (src.Error == null && g.ConfirmButton("\uF0E2 Reset all to default", width, "Do you really want to reset all values in '" + src.DisplayName + "' to their defaults?"))
+            if (src.Error == null && g.ConfirmButton(Icons.Undo + " Reset all to default", width, "Do you really want to reset all values in '" + src.DisplayName + "' to their defaults?"))
             {
                 ResetAll(src, null);
                 g.CloseAllPopups();
@@ -1349,7 +1349,7 @@ namespace ReConfig.Overlay
             if (src.Error != null)
             {
                 g.TextWrappedColored(Style.ColorRed, src.Error);
-                if (g.Button("\uF021 Try again"))
+                if (g.Button(Icons.Refresh + " Try again"))
                 {
                     src.Reload();
                 }
@@ -1361,7 +1361,7 @@ namespace ReConfig.Overlay
             // Zero vertical padding makes the reset button a thin row. The padding is restored
             // right after.
             s.FramePadding = new Vec2(framePadding.X, 0);
-            if (g.ConfirmButton("\uF0E2 Reset all to default", g.CalcItemWidth(), "Do you really want to reset all values in '" + src.DisplayName + "' to their defaults?"))
+            if (g.ConfirmButton(Icons.Undo + " Reset all to default", g.CalcItemWidth(), "Do you really want to reset all values in '" + src.DisplayName + "' to their defaults?"))
             {
                 ResetAll(src, null);
             }
@@ -1407,7 +1407,7 @@ namespace ReConfig.Overlay
                 // Drawn before the open check, so a collapsed section still has its reset menu.
                 if (g.BeginPopupContextItem("##catctx" + sections))
                 {
-                    if (g.ConfirmButton("\uF0E2 Reset all in '" + cat.Name + "' to default", 18f * g.FontSize, "Do you really want to reset all values in '" + cat.Name + "' to their defaults?"))
+                    if (g.ConfirmButton(Icons.Undo + " Reset all in '" + cat.Name + "' to default", 18f * g.FontSize, "Do you really want to reset all values in '" + cat.Name + "' to their defaults?"))
                     {
                         ResetAll(src, cat.Name);
                         g.CloseAllPopups();
@@ -1517,7 +1517,7 @@ namespace ReConfig.Overlay
                     float buttonWidth = (float)Math.Floor((width - g.Style.WindowPadding.X * 2f - g.Style.ItemSpacing.X * 2f) / 3f);
                     if (!source.IsSelf)
                     {
-                        if (g.Button("\uF040 Edit settings", new Vec2(buttonWidth, 0)))
+                        if (g.Button(Icons.Pencil + " Edit settings", new Vec2(buttonWidth, 0)))
                         {
                             _focused = source;
                             _focusPending = true;
@@ -1528,17 +1528,17 @@ namespace ReConfig.Overlay
                             SelectTab(0);
                         }
                     }
-                    else if (g.Button("\uF013 Edit settings", new Vec2(buttonWidth, 0)))
+                    else if (g.Button(Icons.Cog + " Edit settings", new Vec2(buttonWidth, 0)))
                     {
                         SelectTab(2);
                     }
                     g.SameLine();
-                    if (g.Button("\uF016 Open file", new Vec2(buttonWidth, 0)))
+                    if (g.Button(Icons.File + " Open file", new Vec2(buttonWidth, 0)))
                     {
                         Open(source.FilePath);
                     }
                     g.SameLine();
-                    if (g.Button("\uF114 Open folder", new Vec2(buttonWidth, 0)))
+                    if (g.Button(Icons.Folder + " Open folder", new Vec2(buttonWidth, 0)))
                     {
                         Open(System.IO.Path.GetDirectoryName(source.FilePath));
                     }
@@ -1567,7 +1567,7 @@ namespace ReConfig.Overlay
                 foreach (OtherConfigFile file in _catalog.OtherFiles)
                 {
                     g.PushId(file.Path);
-                    if (g.Selectable("\uF016 " + file.RelativePath))
+                    if (g.Selectable(Icons.File + " " + file.RelativePath))
                     {
                         Open(file.Path);
                     }
@@ -1594,7 +1594,7 @@ namespace ReConfig.Overlay
         {
             Gui g = _gui;
 
-            if (g.Button("\uF114 Open config folder in explorer", new Vec2(g.GetContentRegionAvail().X, 0)))
+            if (g.Button(Icons.Folder + " Open config folder in explorer", new Vec2(g.GetContentRegionAvail().X, 0)))
             {
                 Open(_catalog.ConfigDirectory);
             }
@@ -1770,7 +1770,7 @@ namespace ReConfig.Overlay
                     + "Now: " + _platform.ColorSpaceStatus);
                 g.Spacing();
 
-                if (g.Button("\uF0E2 Reset styling", new Vec2(g.CalcItemWidth(), 0)))
+                if (g.Button(Icons.Undo + " Reset styling", new Vec2(g.CalcItemWidth(), 0)))
                 {
                     // Styling and panel layout only. The key, input blocking and display options
                     // stay as they are.
@@ -1986,11 +1986,11 @@ namespace ReConfig.Overlay
             bool clearable = !string.IsNullOrEmpty(filter);
             // The box shrinks to make room for the clear button only while there is text.
             g.SetNextItemWidth(width - (clearable ? g.FrameHeight() + g.Style.ItemSpacing.X : 0));
-            bool changed = g.InputText(id, ref filter, hint + " \uF002", InputTextFlags.Live | InputTextFlags.AutoSelectAll);
+            bool changed = g.InputText(id, ref filter, hint + " " + Icons.Search, InputTextFlags.Live | InputTextFlags.AutoSelectAll);
             if (clearable)
             {
                 g.SameLine();
-                if (g.Button("\uF00D##clear" + id, new Vec2(g.FrameHeight(), 0)))
+                if (g.Button(Icons.Cancel + "##clear" + id, new Vec2(g.FrameHeight(), 0)))
                 {
                     filter = "";
                     // Clearing counts as a change, the same as typing.
@@ -2087,7 +2087,7 @@ namespace ReConfig.Overlay
             if (!s.IsDefault && !s.ReadOnly && s.HasDefault && !s.Orphan)
             {
                 g.SameLine();
-                if (g.SmallButton("\uF0E2"))
+                if (g.SmallButton(Icons.Undo))
                 {
                     // No Commit here. The CommitAll in Frame writes the value once no item is
                     // active.
@@ -2517,7 +2517,7 @@ namespace ReConfig.Overlay
 
             if (s.HasDefault && !s.Orphan && !s.ReadOnly)
             {
-                if (g.Button("\uF0E2 Reset to default", new Vec2(width, 0)))
+                if (g.Button(Icons.Undo + " Reset to default", new Vec2(width, 0)))
                 {
                     if (!src.TrySetValue(s, s.DefaultText, false))
                     {
@@ -2526,12 +2526,12 @@ namespace ReConfig.Overlay
                     g.CloseCurrentPopup();
                 }
             }
-            if (g.Button("\uF0C5 Copy value", new Vec2(width, 0)))
+            if (g.Button(Icons.Copy + " Copy value", new Vec2(width, 0)))
             {
                 g.IO.SetClipboard(s.Value);
                 g.CloseCurrentPopup();
             }
-            if (g.Button("\uF0C5 Copy name ([" + s.Section + "] " + s.Key + ")", new Vec2(width, 0)))
+            if (g.Button(Icons.Copy + " Copy name ([" + s.Section + "] " + s.Key + ")", new Vec2(width, 0)))
             {
                 // The label shows "[Section] Key", but the clipboard gets "Section.Key".
                 g.IO.SetClipboard(s.Section + "." + s.Key);

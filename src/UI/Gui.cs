@@ -1972,9 +1972,9 @@ namespace ReConfig.UI
                 // Each answer button gets half the width, at least 5 font sizes.
                 float w = (float)Math.Floor((Math.Max(GetContentRegionAvail().X, CalcTextSize(message).X)) / 2 - Style.ItemInnerSpacing.X);
                 w = Math.Max(w, FontSize * 5);
-                if (Button("\uF00C Yes", new Vec2(w, 0))) { CloseCurrentPopup(); confirmed = true; }
+                if (Button(Icons.Ok + " Yes", new Vec2(w, 0))) { CloseCurrentPopup(); confirmed = true; }
                 SameLine();
-                if (Button("\uF00D No", new Vec2(w, 0))) { CloseCurrentPopup(); }
+                if (Button(Icons.Cancel + " No", new Vec2(w, 0))) { CloseCurrentPopup(); }
                 EndPopup();
             }
             return confirmed;
