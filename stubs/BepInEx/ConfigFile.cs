@@ -1,5 +1,5 @@
 // Stand-in for the BepInEx loader (not BepInEx's code), written from the plug-in's calls: a mod's
-// .cfg file with its bound entries, read, written and reloaded in the form of shared/PLAN.md.
+// .cfg file with its bound entries, read, written and reloaded in the form BepInEx 5 writes it.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for the BepInEx loader (not BepInEx's code), written from the plug-in's calls: a setting's
-// value to and from its text in the .cfg file, in the forms of shared/PLAN.md.
+// value to and from its text in the .cfg file, in the forms BepInEx 5 writes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -128,7 +128,7 @@ namespace ReConfig.Tests
             new GameLoop().Run("up W");
         }
 
-        // ---- Auto with one input stack loaded (issue 9) --------------------------------------
+        // ---- Auto with one input stack loaded ----------------------------------------------
 
         [Fact]
         public void Auto_WithSuperBattleGolf_UsesItsSteamOverlayModeAlone()
