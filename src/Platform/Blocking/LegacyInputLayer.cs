@@ -8,7 +8,7 @@ using UnityEngine;
 namespace ReConfig.Platform.Blocking
 {
     // Legacy UnityEngine.Input: answer "nothing pressed" from the narrow
-    // query surface while a rebind is capturing. Which overloads exist
+    // query surface while the overlay is open. Which overloads exist
     // differs by Unity version, so every static method this Input class
     // actually declares gets a prefix, matched by return type and name rules.
     internal sealed class LegacyInputLayer : IBlockLayer
